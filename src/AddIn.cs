@@ -16,6 +16,11 @@ namespace Map.AddIn.WFS
     {
         public static IHost Host;
 
+        /// <summary>
+        /// The running add-in, set in Initialize.
+        /// </summary>
+        public static AddIn Instance;
+
         public static string ConfigFile;
 
         // reference to the WFS model
@@ -29,6 +34,7 @@ namespace Map.AddIn.WFS
             {
                 // Host is assigned first so the catch block can report through it.
                 Host = host;
+                Instance = this;
                 CVM = new Map.AddIn.WFS.ViewModels.ConfigurationViewModel();
 
                 ConfigFile = Host.ReadVariable("ADDINDK_WFS_CONFIG");

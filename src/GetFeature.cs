@@ -1,7 +1,6 @@
 using System.Xml;
 using GalaSoft.MvvmLight.Command;
 using System.Windows.Forms.Integration;
-using Map.AddIn.WFS.Editor;
 
 namespace Map.AddIn.WFS
 {
@@ -34,24 +33,24 @@ namespace Map.AddIn.WFS
             XmlElement root = dom.CreateElement("GetFeature");
             dom.AppendChild(root);
 
-            root.Attributes.Append(dom.CreateAttribute("version", version));
-            root.Attributes.Append(dom.CreateAttribute("service", "WFS"));
+            root.SetAttribute("version", version);
+            root.SetAttribute("service", "WFS");
 
-            root.Attributes.Append(dom.CreateAttribute("xmlns", "http://www.opengis.net/wfs"));
-            root.Attributes.Append(dom.CreateAttribute("xmlns", "ogc", "http://www.opengis.net/ogc"));
-            root.Attributes.Append(dom.CreateAttribute("xmlns", "gml", "http://www.opengis.net/gml"));
-            root.Attributes.Append(dom.CreateAttribute("xmlns", "gml", "http://www.opengis.net/gml"));
-            root.Attributes.Append(dom.CreateAttribute("xmlns", "xsi", "http://www.w3.org/2001/XMLSchema-instance"));
-            root.Attributes.Append(dom.CreateAttribute("xsi", "schemaLocation", "http://www.opengis.net/wfs ../wfs/1.1.0/WFS.xsd"));
+            root.SetAttribute("xmlns", "http://www.opengis.net/wfs");
+            root.SetAttribute("xmlns:ogc", "http://www.opengis.net/ogc");
+            root.SetAttribute("xmlns:gml", "http://www.opengis.net/gml");
+            root.SetAttribute("xmlns:gml", "http://www.opengis.net/gml");
+            root.SetAttribute("xmlns:xsi", "http://www.w3.org/2001/XMLSchema-instance");
+            root.SetAttribute("schemaLocation", "http://www.w3.org/2001/XMLSchema-instance", "http://www.opengis.net/wfs ../wfs/1.1.0/WFS.xsd");
 
             // create the query element
             XmlElement query = dom.CreateElement("Query");
 
             // Query sits directly under the GetFeature root.
             root.AppendChild(query);
-            query.Attributes.Append(dom.CreateAttribute("typeName", name));
+            query.SetAttribute("typeName", name);
 
-            return "";
+            return dom.InnerXml;
         }
     }
 }

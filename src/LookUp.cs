@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using Map.AddIn.WFS.ViewModels;
 
-namespace Map.AddIn.WFS
+namespace Map.AddIn.WFS.ViewModels
 {
     /// <summary>
     /// Shared lookup lists of host drawing resources. The private constructor makes Instance the
@@ -62,6 +62,7 @@ namespace Map.AddIn.WFS
             foreach (IDataItem item in AddIn.Host.GetResourceList(new DataItem("CellLibraries", "", DataItemType.folder)))
             {
                 _CellLibraries.Add(item.Content);
+                cellLibraries.Add(new CellLibraryViewModel(item.Content));
             }            
             // These replace the empty lists from the field initializers.
             _FillModes = GetFillModes();

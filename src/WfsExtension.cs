@@ -1,5 +1,4 @@
 using System;
-using Map.AddIn.WFS.Editor;
 using System.Windows;
 using GalaSoft.MvvmLight.Command;
 

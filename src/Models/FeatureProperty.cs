@@ -105,7 +105,7 @@ namespace Map.AddIn.WFS.Models
                                 result = new MultiLine(node, parent as LayerFeatureTypeViewModel);
 
                             if (node.FirstChild.FirstChild.LocalName == "Polygon")
-                                result = new MultiLine(node, parent as LayerFeatureTypeViewModel);
+                                result = new MultiPolygon(node, parent as LayerFeatureTypeViewModel);
 
                         }
                     }

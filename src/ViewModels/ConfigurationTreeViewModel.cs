@@ -3,7 +3,7 @@ using System.ComponentModel;
 using System.Windows.Data;
 using System.Windows.Input;
 using Map.AddIn.WFS.Commands;
-using Map.AddIn.WFS.Models.DataSetConfiguration2;
+using static Map.AddIn.WFS.Models.DataSetConfiguration2;
 using System.Collections.ObjectModel;
 
 namespace Map.AddIn.WFS.ViewModels

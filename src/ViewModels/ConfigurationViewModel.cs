@@ -675,9 +675,10 @@ namespace Map.AddIn.WFS.ViewModels
                 layers.Clear();
                 AddIn.ConfigFile = openFileDialog.FileName;
                 
-                // The file is read into a separate DataSetConfiguration, and source itself is only
-                // cleared, so CreateViewModels builds from whatever source now holds.
+                // The 1.0.0 file is read into a separate DataSetConfiguration, and only the tables
+                // and columns that the current format has by name are merged into source.
                 inSource.ReadXml(openFileDialog.FileName);
+                source.Merge(inSource, false, System.Data.MissingSchemaAction.Ignore);
                 source.AcceptChanges();
                 CreateViewModels();
             }

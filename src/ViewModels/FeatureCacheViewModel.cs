@@ -251,7 +251,7 @@ namespace Map.AddIn.WFS.ViewModels
                 {
                     foreach (var featureProperty in featureMember.FeatureProperties)
                     {
-                        if (featureProperty.Path == group.ValuePath && group.IsChecked && group.ThemeGroupType == ThemeGroupTypeEnum.by_attribute)
+                        if (featureProperty.Path == group.ValuePath && group.IsChecked && group.ThemeGroupType == (int)ThemeGroupTypeEnum.by_attribute)
                         {
                             foreach (var theme in group.Themes)
                             {
@@ -263,7 +263,7 @@ namespace Map.AddIn.WFS.ViewModels
                                     return true;
                                 }
                             }
-                            if (group.ThemeGroupMode == ThemeGroupModeEnum.group_is_true_if_all_conditions_are_true)
+                            if (group.ThemeGroupMode == (int)ThemeGroupModeEnum.group_is_true_if_all_conditions_are_true)
                             {
                                 return true;
                             }
@@ -329,9 +329,9 @@ namespace Map.AddIn.WFS.ViewModels
                     if (geometries.Count > 0)
                     {
                         // Unions the bounding boxes of all geometries of the feature to get the
-                        // zoom extent.
-                        var lp = geometries[0].Geometry.BoundingBox.Low;
-                        var hp = geometries[0].Geometry.BoundingBox.High;
+                        // zoom extent, starting from copies so the first geometry's box stays.
+                        var lp = new Point(geometries[0].Geometry.BoundingBox.Low.X, geometries[0].Geometry.BoundingBox.Low.Y);
+                        var hp = new Point(geometries[0].Geometry.BoundingBox.High.X, geometries[0].Geometry.BoundingBox.High.Y);
                         if (geometries.Count > 1)
                         {
                             for (int i = 1; i < geometries.Count; i++)

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Map.AddIn.WFS.Models.DataSetConfiguration2;
+using static Map.AddIn.WFS.Models.DataSetConfiguration2;
 using System.Collections.ObjectModel;
 
 namespace Map.AddIn.WFS.ViewModels

@@ -1,5 +1,5 @@
 using System;
-using Map.AddIn.WFS.Models.DataSetConfiguration2;
+using static Map.AddIn.WFS.Models.DataSetConfiguration2;
 using System.Collections.ObjectModel;
 using System.Collections.Generic;
 

@@ -1,5 +1,5 @@
 using Map.AddIn.WFS.Models;
-using Map.AddIn.WFS.Models.DataSetConfiguration2;
+using static Map.AddIn.WFS.Models.DataSetConfiguration2;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -611,8 +611,7 @@ namespace Map.AddIn.WFS.ViewModels
             }
             if (!set)
             {
-                // The inner break leaves only the SRS loop. The outer loop keeps going, so a later
-                // transformation that also fits replaces the earlier one.
+                // The first transformation that fits any of the used SRS wins, as in the loops above.
                 foreach (ITransformation tform in AddIn.Host.Transformations)
                 {
                     foreach (SRSViewModel srs in FeatureType.SRS)
@@ -625,6 +624,7 @@ namespace Map.AddIn.WFS.ViewModels
                             break;
                         }
                     }
+                    if (set) break;
                 }
             }
             if (!set)
@@ -1274,7 +1274,7 @@ namespace Map.AddIn.WFS.ViewModels
                     ParseResult();
 
                     //paging
-                    if (FeatureType.Service.ImplementsResultPaging)
+                    if (FeatureType.Service.ImplementsResultPaging && FeatureType.Service.CountDefault > 0)
                     {
                         // Paging continues with the next page until the parser reports zero
                         // features. For example, with pages of 100, startIndex goes 0, 100, 200

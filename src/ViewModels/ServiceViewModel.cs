@@ -14,7 +14,7 @@ using System.Linq;
 using Map.AddIn.WFS.Commands;
 using Map.AddIn.WFS.Models;
 using static Map.AddIn.WFS.Models.DataSetConfiguration2;
-using Map.AddIn.WFS.Models.GetFeature;
+using static Map.AddIn.WFS.AddIn;
 
 namespace Map.AddIn.WFS.ViewModels
 {
@@ -478,9 +478,9 @@ namespace Map.AddIn.WFS.ViewModels
             settings.Schemas.XmlResolver = resolver;            
             settings.ValidationEventHandler += new ValidationEventHandler(xrs_ValidationEventHandler);
 
-            // The version field chooses the WFS schema. Any value other than "1.1.0" loads the
+            // The service's Version chooses the WFS schema. Any value other than "1.1.0" loads the
             // 1.0.0 capabilities schema.
-            if (version == "1.1.0")
+            if (Version == "1.1.0")
             {
                 settings.Schemas.Add("http://www.opengis.net/wfs", "http://schemas.opengis.net/wfs/1.1.0/wfs.xsd");
             }
@@ -1716,7 +1716,7 @@ namespace Map.AddIn.WFS.ViewModels
             webClient.CancelAsync();
             Uri webUri = new Uri(CreateKvpRequest(uri));
 
-            AddIn.WFS.Models.Logger.Log.AppendLine("GetCapabilities " + webUri.AbsoluteUri);
+            Models.Logger.Log.AppendLine("GetCapabilities " + webUri.AbsoluteUri);
             webClient.DownloadDataAsync(webUri);
         }
 

@@ -4,7 +4,7 @@ using System.ComponentModel;
 using System.Windows.Input;
 using System.Windows.Media;
 using Map.AddIn.WFS.Commands;
-using Map.AddIn.WFS.Models.DataSetConfiguration2;
+using static Map.AddIn.WFS.Models.DataSetConfiguration2;
 using System.Collections.ObjectModel;
 using System.Windows;
 

@@ -36,10 +36,9 @@ namespace Map.AddIn.WFS.Views
                 {
                     Guid license = Guid.Parse(ConfigurationManager.GetVariable("ADDINDK_LICENSE"));
                     Assembly assembly = Assembly.GetExecutingAssembly();
-                    // The GUID attribute is read but the product id below comes from a fixed
-                    // value, not from this attribute.
+                    // The product id is the assembly's GUID attribute.
                     var attributeGuid = assembly.GetCustomAttributes(typeof(System.Runtime.InteropServices.GuidAttribute), true)[0];
-                    product = Guid.Parse("00000000-0000-0000-0000-000000000000");
+                    product = Guid.Parse(((System.Runtime.InteropServices.GuidAttribute)attributeGuid).Value);
 
                     version = assembly.GetName().Version.ToString();
 
@@ -53,14 +52,15 @@ namespace Map.AddIn.WFS.Views
                 {
                     // Without the variable no client is created, so OnClosed logs no stop event.
                     MessageCenter.Instance.ShowErrorMessage("ADDINDK_LICENSE not defined", "", false);
-                    // Any exception in setup, including a malformed licence GUID from Guid.Parse,
-                    // is reported here and leaves the window open.
                     this.Close();
                 }
             }
       catch (Exception ex)
       {
+        // Any exception in setup, including a malformed licence GUID from Guid.Parse, is
+        // reported here and closes the window, as a failed licence check does.
         MessageCenter.Instance.ShowErrorMessage(ex.Message, ex.StackTrace, false);
+        this.Close();
       }
     }
 
