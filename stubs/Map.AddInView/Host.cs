@@ -181,6 +181,8 @@ namespace Map
     /// </summary>
     public interface IScale
     {
+        string Name { get; }
+        double Value { get; }
     }
 
     public class RefreshedEventArgs : EventArgs
