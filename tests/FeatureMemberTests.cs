@@ -15,7 +15,7 @@ namespace Map.AddIn.WFS.Tests
             "<gml:featureMember><app:Road gml:id='Road.7'>" +
             "<app:id>7</app:id><!-- surveyed 2019 -->" +
             "<app:address><app:street>Main Street</app:street><app:no>12</app:no></app:address>" +
-            "<app:label>A7</app:label>" +
+            "<app:label><![CDATA[A7 & <B7>]]></app:label>" +
             "</app:Road></gml:featureMember></wfs:FeatureCollection>";
 
         [Fact]
@@ -25,7 +25,7 @@ namespace Map.AddIn.WFS.Tests
 
             Assert.Equal("Road", tags.Name);
             Assert.Equal(DataItemType.Node, tags.Type);
-            Assert.Equal(new[] { "id=7", "_street=Main Street", "_no=12", "label=A7" }, Entries(tags.Data));
+            Assert.Equal(new[] { "id=7", "_street=Main Street", "_no=12", "label=A7 & <B7>" }, Entries(tags.Data));
             Assert.All(tags.Data.Cast<DataItem>(), d => Assert.Equal(DataItemType.Tag, d.Type));
         }
 
@@ -35,7 +35,7 @@ namespace Map.AddIn.WFS.Tests
             DataItem data = Member().CreateUserData();
 
             Assert.Equal("Road", data.Name);
-            Assert.Equal(new[] { "gmlid=Road.7", "id=7", "address=", "label=A7" }, Entries(data.Data));
+            Assert.Equal(new[] { "gmlid=Road.7", "id=7", "address=", "label=A7 & <B7>" }, Entries(data.Data));
             Assert.Equal(new[] { "street=Main Street", "no=12" }, Entries(((DataItem)data.Data[2]).Data));
             Assert.All(data.Data.Cast<DataItem>(), d => Assert.Equal(DataItemType.UserData, d.Type));
         }

@@ -46,13 +46,13 @@ namespace Map.AddIn.WFS.Models
                 if (att.LocalName == "id" || att.LocalName == "fid")
                 { Id = att.Value; }
             }
-            // Comment nodes are skipped, text becomes Content, and if there are several text nodes
-            // the last one wins.
+            // Comment nodes are skipped, text or CDATA becomes Content, and if there are several
+            // such nodes the last one wins.
             foreach (XmlNode child in node.ChildNodes)
             {
                 if (child.NodeType != XmlNodeType.Comment)
                 {
-                    if (child.NodeType == XmlNodeType.Text)
+                    if (child.NodeType == XmlNodeType.Text || child.NodeType == XmlNodeType.CDATA)
                     {
                         Content = child.Value;
                     }
