@@ -428,9 +428,6 @@ namespace Map.AddIn.WFS.ViewModels
                 filter = value;
                 Filters.Clear();
                 XmlTextReader xmlReader = new XmlTextReader(new StringReader(value));
-                // With namespace handling off, prefixed names such as ogc:PropertyName load
-                // without their declarations. That is why CreateFilter matches on LocalName.
-                xmlReader.Namespaces = false;
                 // With no resolver, loading the filter never fetches external DTDs or entities.
                 xmlReader.XmlResolver = null;
                 XmlDocument xmlDoc = new XmlDocument();
@@ -1263,8 +1260,9 @@ namespace Map.AddIn.WFS.ViewModels
         /// <param name="e">The <see cref="System.Net.DownloadDataCompletedEventArgs"/> instance containing the event data.</param>
         private void WebClient_DownloadDataCompleted(object sender, DownloadDataCompletedEventArgs e)
         {
-            // Handles results of the single and paged GET requests. Tile and filter downloads
-            // finish through their own Done events.
+            // Handles results of the single and paged GET requests and of the all-in-one filter
+            // request, which is not paged. Tile and separate filter downloads finish through their
+            // own Done events.
             if (e.Error == null)
             {
                 try
@@ -1274,7 +1272,7 @@ namespace Map.AddIn.WFS.ViewModels
                     ParseResult();
 
                     //paging
-                    if (FeatureType.Service.ImplementsResultPaging && FeatureType.Service.CountDefault > 0)
+                    if (!UseFilter && FeatureType.Service.ImplementsResultPaging && FeatureType.Service.CountDefault > 0)
                     {
                         // Paging continues with the next page until the parser reports zero
                         // features. For example, with pages of 100, startIndex goes 0, 100, 200
