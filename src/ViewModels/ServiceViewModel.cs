@@ -31,7 +31,8 @@ namespace Map.AddIn.WFS.ViewModels
         /// <summary>
         /// In the new-service constructor this is replaced by the parent's dataset. In the
         /// constructor for an existing row it stays a separate dataset, so the parsed rows live
-        /// apart from the stored configuration until Update copies them over.
+        /// apart from the stored configuration until Update copies them over. GetCapabilities
+        /// makes a new one for each update run.
         /// </summary>
         DataSetConfiguration2 DataSetTemp = new DataSetConfiguration2();
         /// <summary>
@@ -129,14 +130,7 @@ namespace Map.AddIn.WFS.ViewModels
             // The existing row stays the live row. Only the scratch row carries the credentials
             // the request needs.
             this.serviceRow = serviceRow;            
-            temp = DataSetTemp.Service.NewServiceRow();
-            temp.Id = Guid.NewGuid();
-            DataSetTemp.Service.AddServiceRow(temp);
-            temp.RequiresAuthentication = serviceRow.RequiresAuthentication;
-            if (!serviceRow.IsUserNameNull())
-                temp.UserName = serviceRow.UserName;
-            if (!serviceRow.IsPasswordNull())
-                temp.Password = serviceRow.Password;
+            CreateTemp();
             update = true;
             featureTypes = new ObservableCollection<FeatureTypeViewModel>();
             operations = new ObservableCollection<OperationViewModel>();
@@ -151,6 +145,21 @@ namespace Map.AddIn.WFS.ViewModels
                 Host.WriteMessage(ex.Message, ex.StackTrace, MessagePriority.Critical);
             }
 
+        }
+
+        /// <summary>
+        /// Adds a new scratch row to DataSetTemp with the live row's credentials.
+        /// </summary>
+        private void CreateTemp()
+        {
+            temp = DataSetTemp.Service.NewServiceRow();
+            temp.Id = Guid.NewGuid();
+            DataSetTemp.Service.AddServiceRow(temp);
+            temp.RequiresAuthentication = serviceRow.RequiresAuthentication;
+            if (!serviceRow.IsUserNameNull())
+                temp.UserName = serviceRow.UserName;
+            if (!serviceRow.IsPasswordNull())
+                temp.Password = serviceRow.Password;
         }
 
         /// <summary>
@@ -569,12 +578,13 @@ namespace Map.AddIn.WFS.ViewModels
                                                                 SRSRow defaultSRS = DataSetTemp.SRS.NewSRSRow();
                                                                 xr.Read();
                                                                 string srs = xr.Value;
-                                                                string[] parts = xr.Value.Split(new char[] { ':' });
+                                                                string[] parts = xr.Value.Split(new char[] { ':', '/', '#' });
 
                                                                 // URN and URL forms are cut down to EPSG codes.
                                                                 // Example: "urn:ogc:def:crs:EPSG::4326" splits into
-                                                                // 7 parts and becomes "EPSG:4326". "EPSG:4326" has
-                                                                // only 2 parts and is kept as it is.
+                                                                // 7 parts and becomes "EPSG:4326", and so does
+                                                                // "http://www.opengis.net/def/crs/EPSG/0/4326".
+                                                                // "EPSG:4326" has only 2 parts and is kept as it is.
                                                                 if (parts.Length > 2)
                                                                 {
                                                                     srs = "EPSG:" + parts[parts.Length - 1];
@@ -597,7 +607,7 @@ namespace Map.AddIn.WFS.ViewModels
                                                                 SRSRow otherSRS = DataSetTemp.SRS.NewSRSRow();
                                                                 xr.Read();
                                                                 string srs = xr.Value;
-                                                                string[] parts = xr.Value.Split(new char[] { ':' });
+                                                                string[] parts = xr.Value.Split(new char[] { ':', '/', '#' });
 
                                                                 if (parts.Length > 2)
                                                                 {
@@ -1722,11 +1732,15 @@ namespace Map.AddIn.WFS.ViewModels
 
         /// <summary>
         /// Requests capabilities through the currently selected verb of the GetCapabilities
-        /// operation. If there is none, nothing is sent and Completed is not raised.
+        /// operation. If there is none, nothing is sent and Completed is not raised. Each run parses
+        /// into a new scratch dataset and row and merges them into the live row.
         /// </summary>
         public void GetCapabilities()
         {
             Progress = 0;
+            DataSetTemp = new DataSetConfiguration2();
+            CreateTemp();
+            update = true;
             foreach (OperationRow operationRow in serviceRow.GetOperationRows())
             {
                 if (operationRow.Name.ToUpper() == "GETCAPABILITIES")
