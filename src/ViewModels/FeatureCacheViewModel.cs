@@ -355,11 +355,20 @@ namespace Map.AddIn.WFS.ViewModels
                                 }
                             }
                         }
-                        // A point has no useful extent, so the view is centred on it instead.
+                        // The zoom option (1 = 100 %) scales the box about its centre.
+                        double zoom = Properties.Settings.Default.Zoom;
+                        double dx = (hp.X - lp.X) * (zoom - 1) / 2;
+                        double dy = (hp.Y - lp.Y) * (zoom - 1) / 2;
+                        lp.X -= dx;
+                        lp.Y -= dy;
+                        hp.X += dx;
+                        hp.Y += dy;
+                        // A point has no useful extent, so the view is centred on it instead,
+                        // with a size of 10 scaled by the zoom option.
                         if (geometries[0].Geometry.Type == GeometryType.GeometryType_Point)
                         {
                             var p = geometries[0].Geometry as IPoint;
-                            AddIn.Host.Zoom(p, 10, false);
+                            AddIn.Host.Zoom(p, 10 * zoom, false);
                         }
                         else
                         {
