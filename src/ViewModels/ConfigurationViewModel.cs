@@ -191,6 +191,10 @@ namespace Map.AddIn.WFS.ViewModels
             {
                 foreach (LayerFeatureTypeViewModel featur in layer.LayerFeatures)
                 {
+                    if (!UseModel)
+                    {
+                        featur.DeleteElements();
+                    }
                     featur.Clear();
                     featur.SetTransformation(e.Model.CurrentCoordinateSystem);
                 }
@@ -412,8 +416,9 @@ namespace Map.AddIn.WFS.ViewModels
 
         /// <summary>
         /// Rebuilds the target model. With UseModel set, an existing "WFS" model is deleted,
-        /// unreferenced and created again empty, then every feature is cleared and retransformed so
-        /// the next refresh redraws into it.
+        /// unreferenced and created again empty. Without it, the active model is the target and what
+        /// each layer feature drew there is deleted. Then every feature is cleared and retransformed
+        /// so the next refresh redraws into the target.
         /// </summary>
         void Rens()
         {
@@ -466,6 +471,10 @@ namespace Map.AddIn.WFS.ViewModels
             {
                 foreach (LayerFeatureTypeViewModel featur in layer.LayerFeatures)
                 {
+                    if (!UseModel)
+                    {
+                        featur.DeleteElements();
+                    }
                     featur.Clear();
                     // This uses the model chosen above rather than event arguments, because Rens
                     // is started by a command and has no event data.
@@ -579,6 +588,8 @@ namespace Map.AddIn.WFS.ViewModels
 
         void serviceViewModel_Completed(object sender, CompletedEventArgs e)
         {
+            // Only the first answer adds the service; Check for update raises Completed again.
+            (sender as ServiceViewModel).Completed -= new ServiceViewModel.CompletedEventHandler(serviceViewModel_Completed);
             if (e.Error == null)
             {
                 // Failed requests are reported through the host message window and add nothing to
@@ -820,6 +831,7 @@ namespace Map.AddIn.WFS.ViewModels
             foreach (DataSetConfiguration2.LayerRow layerRow in source.Layer)
             {
                 var layerViewModel = new LayerViewModel(layerRow, this);
+                layerViewModel.PropertyChanged += new System.ComponentModel.PropertyChangedEventHandler(layerViewModel_PropertyChanged);
                 layers.Add(layerViewModel);
                 foreach (DataSetConfiguration2.LayerFeatureTypeRow layerFeatureTypeRow in layerRow.GetLayerFeatureTypeRows())
                 {
