@@ -1,8 +1,8 @@
 using System;
-using System.Collections.ObjectModel;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
 using Map.AddIn.WFS.Models;
 using Map.AddIn.WFS.ViewModels;
 
@@ -21,8 +21,8 @@ namespace Map.AddIn.WFS.Views
         /// <summary>
         /// Puts the chosen service feature type into the chosen layer, as a new LayerFeatureType
         /// row placed after the layer's other entries. A feature type with no attribute rows yet is
-        /// described first, and its view model in the service is rebuilt from the rows, so that the
-        /// layer entry gets its features and its styles their geometries.
+        /// described first, and its view model in the service gets a feature for each new root
+        /// attribute row, so that the layer entry gets its features and its styles their geometries.
         /// </summary>
         private void AddToLayer_Click(object sender, RoutedEventArgs e)
         {
@@ -40,10 +40,10 @@ namespace Map.AddIn.WFS.Views
                         AddIn.Host.WriteMessage(describe.Error.Message, describe.Error.StackTrace, MessagePriority.High);
                         return;
                     }
-                    ObservableCollection<FeatureTypeViewModel> featureTypes = featureType.Service.FeatureTypes;
-                    int index = featureTypes.IndexOf(featureType);
-                    featureType = new FeatureTypeViewModel(featureType.Row, featureType.Service);
-                    featureTypes[index] = featureType;
+                    foreach (DataSetConfiguration2.AttributeRow attributeRow in featureType.Row.GetAttributeRows())
+                    {
+                        featureType.Features.Add(new FeatureViewModel(attributeRow, featureType));
+                    }
                 }
                 int sortOrder = layer.LayerFeatures.Select(f => f.SortOrder).DefaultIfEmpty(-1).Max() + 1;
                 DataSetConfiguration2.LayerFeatureTypeRow row = layer.Parent.Source.LayerFeatureType.AddLayerFeatureTypeRow(Guid.NewGuid(), layer.Row, featureType.Row, featureType.Name, sortOrder, "No");
@@ -53,6 +53,14 @@ namespace Map.AddIn.WFS.Views
             {
                 AddIn.Host.WriteMessage(ex.Message, ex.StackTrace, MessagePriority.High);
             }
+        }
+
+        /// <summary>
+        /// Selects a row of LayerList or LayerFeatureList when focus goes into it.
+        /// </summary>
+        private void ListBoxItem_GotKeyboardFocus(object sender, KeyboardFocusChangedEventArgs e)
+        {
+            ((ListBoxItem)sender).IsSelected = true;
         }
     }
 }
