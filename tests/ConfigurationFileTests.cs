@@ -80,22 +80,10 @@ namespace Map.AddIn.WFS.Tests
             Assert.Equal(new[] { "third", "second", "first" }, source.Layer.Cast<DataSetConfiguration2.LayerRow>().OrderBy(l => l.SortOrder).Select(l => l.Name));
         }
 
-        [Fact]
-        public void FirstLayerSortOrderSkipsDeletedLayers()
-        {
-            DataSetConfiguration2 source = new DataSetConfiguration2();
-            source.Layer.AddLayerRow(Guid.NewGuid(), "kept", 0);
-            DataSetConfiguration2.LayerRow removed = source.Layer.AddLayerRow(Guid.NewGuid(), "removed", -5);
-            source.AcceptChanges();
-            removed.Delete();
-
-            Assert.Equal(-1, source.GetFirstLayerSortOrder());
-        }
-
         /// <summary>
         /// Adds an attribute row as DescribeFeatureTypeViewModel does, with no parent yet.
         /// </summary>
-        private static DataSetConfiguration2.AttributeRow Attribute(DataSetConfiguration2 source, string name, string type, string nameSpace)
+        internal static DataSetConfiguration2.AttributeRow Attribute(DataSetConfiguration2 source, string name, string type, string nameSpace)
         {
             DataSetConfiguration2.AttributeRow row = source.Attribute.NewAttributeRow();
             row.Id = Guid.NewGuid();

@@ -64,8 +64,7 @@ namespace Map.AddIn.WFS.Tests
         /// </summary>
         private DataSetConfiguration2.AttributeRow Add(DataSetConfiguration2.AttributeRow parent, string name, string type, string nameSpace)
         {
-            DataSetConfiguration2.AttributeRow row = source.Attribute.NewAttributeRow();
-            row.Id = Guid.NewGuid();
+            DataSetConfiguration2.AttributeRow row = ConfigurationFileTests.Attribute(source, name, type, nameSpace);
             if (parent == null)
             {
                 row.FeatureTypeId = featureType.Id;
@@ -74,11 +73,6 @@ namespace Map.AddIn.WFS.Tests
             {
                 row.AttributeId = parent.Id;
             }
-            row.Name = name;
-            row.Type = type;
-            row.NameSpace = nameSpace;
-            row.Documentation = "";
-            source.Attribute.AddAttributeRow(row);
             return row;
         }
     }

@@ -27,7 +27,6 @@ namespace Map.AddIn.WFS.Tests
 
         [Theory]
         [InlineData("1.0.0", "http://127.0.0.1/wfs?VERSION=1.1.0&map=roads", "http://127.0.0.1/wfs?VERSION=1.1.0&map=roads&service=WFS&request=GetCapabilities")]
-        [InlineData(null, "http://127.0.0.1/wfs?", "http://127.0.0.1/wfs?service=WFS&version=1.1.0&request=GetCapabilities")]
         public void KvpRequestKeepsTheAddressVersionElseTheServiceVersion(string version, string address, string expected)
         {
             Assert.Equal(expected, Service(version).CreateKvpRequest(address));

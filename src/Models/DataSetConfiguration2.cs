@@ -1,5 +1,4 @@
 using System;
-using System.Data;
 
 namespace Map.AddIn.WFS.Models
 {
@@ -13,17 +12,14 @@ namespace Map.AddIn.WFS.Models
         /// <summary>
         /// Returns the sort order that puts a new layer first: the layers are shown sorted by
         /// SortOrder, ascending, so this is one less than the lowest sort order in use, and 0 while
-        /// no layer has a lower one. Deleted rows are skipped.
+        /// no layer has a lower one.
         /// </summary>
         public int GetFirstLayerSortOrder()
         {
             int sortOrder = 0;
             foreach (LayerRow layerRow in Layer)
             {
-                if (layerRow.RowState != DataRowState.Deleted)
-                {
-                    sortOrder = Math.Min(sortOrder, layerRow.SortOrder - 1);
-                }
+                sortOrder = Math.Min(sortOrder, layerRow.SortOrder - 1);
             }
             return sortOrder;
         }

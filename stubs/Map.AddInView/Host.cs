@@ -29,7 +29,8 @@ namespace Map
     }
 
     /// <summary>
-    /// Fill modes, numbered as the styles store them: 0 not filled, 1 filled, 2 outlined.
+    /// Fill modes, numbered as the styles store them; the names that callers give to one number
+    /// share it.
     /// </summary>
     public enum FillModeEnum
     {
@@ -42,8 +43,8 @@ namespace Map
     }
 
     /// <summary>
-    /// Pattern modes, numbered as the styles store them: 0 no pattern, 1 cell, 2 hatch,
-    /// 3 crosshatch.
+    /// Pattern modes, numbered as the styles store them; the names that callers give to one
+    /// number share it.
     /// </summary>
     public enum PatternModeEnum
     {

@@ -18,12 +18,12 @@ namespace MapHost
     public class Host : IHost
     {
         /// <summary>The view extent's variable, "minx,miny,maxx,maxy".</summary>
-        public const string ExtentVariable = "ADDINDK_WFS_EXTENT";
+        public const string ExtentVariable = "MAPHOST_EXTENT";
 
         /// <summary>The fence extent's variable, "minx,miny,maxx,maxy".</summary>
-        public const string FenceVariable = "ADDINDK_WFS_FENCE";
+        public const string FenceVariable = "MAPHOST_FENCE";
 
-        /// <summary>The view extent used when ADDINDK_WFS_EXTENT is unset.</summary>
+        /// <summary>The view extent used when MAPHOST_EXTENT is unset.</summary>
         public const string DefaultExtent = "720000,6170000,721000,6171000";
 
         private readonly Dictionary<string, List<IDataItem>> resources = new Dictionary<string, List<IDataItem>>();
@@ -127,13 +127,13 @@ namespace MapHost
             return "#" + string.Concat(parts.Select(p => byte.Parse(p.Trim(), CultureInfo.InvariantCulture).ToString("X2")));
         }
 
-        /// <summary>The view extent from ADDINDK_WFS_EXTENT, else DefaultExtent.</summary>
+        /// <summary>The view extent from MAPHOST_EXTENT, else DefaultExtent.</summary>
         public IBox GetExtent()
         {
             return ReadBox(ExtentVariable, DefaultExtent);
         }
 
-        /// <summary>The fence extent from ADDINDK_WFS_FENCE, else the view extent.</summary>
+        /// <summary>The fence extent from MAPHOST_FENCE, else the view extent.</summary>
         public IBox GetExtentFromFence()
         {
             string view = ReadVariable(ExtentVariable);

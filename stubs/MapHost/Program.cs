@@ -33,7 +33,7 @@ namespace MapHost
             host.AddResource("CellLibraries", "", "WFS.cel", "WFS.cel");
             host.AddResource("Cells", "WFS.cel", "Tree", "Tree");
             host.AddResource("Cells", "WFS.cel", "Well", "Well");
-            foreach (string name in new[] { "ADDINDK_WFS_CONFIG", "ADDINDK_WFS_USE_MODEL", "ADDINDK_WFS_SCHEMACACHE", Host.ExtentVariable, Host.FenceVariable })
+            foreach (string name in new[] { "ADDINDK_WFS_CONFIG", "ADDINDK_WFS_USE_MODEL", Host.ExtentVariable, Host.FenceVariable })
             {
                 Console.WriteLine("  variable " + name + " = \"" + host.ReadVariable(name) + "\"");
             }

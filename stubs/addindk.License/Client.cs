@@ -1,4 +1,4 @@
-// Stand-in for the addindk licence client (addindk.License), which asks a licence server whether
+// Stand-in for the licence client that Views/DockWindow uses, which asks a licence server whether
 // a product may run. There is no licence server and no key here, so every request is refused:
 // LogEvent always raises Error, and Success is never raised.
 using System;
