@@ -30,7 +30,7 @@ namespace Map.AddIn.WFS
             dom.InsertBefore(declaration, dom.DocumentElement);
 
             // Create the root element 
-            XmlElement root = dom.CreateElement("GetFeature");
+            XmlElement root = dom.CreateElement("GetFeature", "http://www.opengis.net/wfs");
             dom.AppendChild(root);
 
             root.SetAttribute("version", version);
@@ -44,7 +44,7 @@ namespace Map.AddIn.WFS
             root.SetAttribute("schemaLocation", "http://www.w3.org/2001/XMLSchema-instance", "http://www.opengis.net/wfs ../wfs/1.1.0/WFS.xsd");
 
             // create the query element
-            XmlElement query = dom.CreateElement("Query");
+            XmlElement query = dom.CreateElement("Query", "http://www.opengis.net/wfs");
 
             // Query sits directly under the GetFeature root.
             root.AppendChild(query);

@@ -4,6 +4,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Threading;
 using System.Xml;
 using Map.AddIn.WFS.Models;
 using Xunit;
@@ -56,6 +58,7 @@ namespace Map.AddIn.WFS.Tests
                 Assert.Equal("DescribeFeatureType", body.DocumentElement.LocalName);
                 Assert.Equal("http://www.opengis.net/wfs", body.DocumentElement.NamespaceURI);
                 Assert.Equal("1.1.0", body.DocumentElement.GetAttribute("version"));
+                Assert.Equal("http://www.opengis.net/wfs ../wfs/1.1.0/wfs.xsd", body.DocumentElement.GetAttribute("schemaLocation", "http://www.w3.org/2001/XMLSchema-instance"));
                 XmlElement typeName = (XmlElement)body.DocumentElement.FirstChild;
                 Assert.Equal("app:Road", typeName.InnerText);
                 Assert.Equal(AppNs, typeName.GetNamespaceOfPrefix("app"));
@@ -107,6 +110,39 @@ namespace Map.AddIn.WFS.Tests
                 Assert.NotNull(model.Error);
                 Assert.Empty(featureType.GetAttributeRows());
             }
+        }
+
+        [Fact]
+        public void DownloadAsyncAgainSendsTheNewRequestOnceTheCancelledOneEnds()
+        {
+            using (LocalServer server = new LocalServer(Answer()))
+            {
+                DataSetConfiguration2.FeatureTypeRow featureType = FeatureType(server.Address, "Get", "1.1.0", "app:Road");
+                DescribeFeatureTypeViewModel model = new DescribeFeatureTypeViewModel(featureType);
+                ManualResetEvent completed = new ManualResetEvent(false);
+                model.Completed += m => completed.Set();
+
+                model.DownloadAsync();
+                model.DownloadAsync();
+
+                Assert.True(completed.WaitOne(10000));
+                Assert.Null(model.Error);
+                Assert.Equal("Road", Assert.Single(featureType.GetAttributeRows()).Name);
+            }
+        }
+
+        [Fact]
+        public void DownloadAsyncReportsAFailedRequest()
+        {
+            DataSetConfiguration2.FeatureTypeRow featureType = FeatureType("http://127.0.0.1:9/wfs", "Get", "1.1.0", "app:Road");
+            DescribeFeatureTypeViewModel model = new DescribeFeatureTypeViewModel(featureType);
+            ManualResetEvent completed = new ManualResetEvent(false);
+            model.Completed += m => completed.Set();
+
+            model.DownloadAsync();
+
+            Assert.True(completed.WaitOne(10000));
+            Assert.IsType<WebException>(model.Error);
         }
 
         [Theory]

@@ -14,7 +14,7 @@ namespace Map.AddIn.WFS.Tests
             "<wfs:FeatureCollection xmlns:wfs='http://www.opengis.net/wfs' xmlns:gml='http://www.opengis.net/gml' xmlns:app='urn:example:app'>" +
             "<gml:featureMember><app:Road gml:id='Road.7'>" +
             "<app:id>7</app:id><!-- surveyed 2019 -->" +
-            "<app:address><app:street>Main Street</app:street><app:no>12</app:no></app:address>" +
+            "<app:address xml:space='preserve'> <app:street>Main Street</app:street> <app:no>12</app:no></app:address>" +
             "<app:label><![CDATA[A7 & <B7>]]></app:label>" +
             "</app:Road></gml:featureMember></wfs:FeatureCollection>";
 

@@ -46,15 +46,7 @@ namespace Map.AddIn.WFS.Tests
             Assert.Equal("http://www.opengis.net/wfs", root.NamespaceURI);
             Assert.Equal(version, root.GetAttribute("version"));
             Assert.Equal("WFS", root.GetAttribute("service"));
-            string found = "";
-            foreach (XmlAttribute attribute in root.Attributes)
-            {
-                if (attribute.LocalName == "schemaLocation")
-                {
-                    found = attribute.Value;
-                }
-            }
-            Assert.Equal(schemaLocation, found);
+            Assert.Equal(schemaLocation, root.GetAttribute("schemaLocation", "http://www.w3.org/2001/XMLSchema-instance"));
         }
 
         /// <summary>

@@ -29,6 +29,7 @@ namespace Map.AddIn.WFS.Models
         string uri;
         WebClient webClient;
         string mode;
+        bool resend;
 
         public double Progress { get { return progress; } set { progress = value; OnPropertyChanged("Progress"); } }
         double progress;
@@ -78,7 +79,7 @@ namespace Map.AddIn.WFS.Models
             webClient.Proxy.Credentials = CredentialCache.DefaultCredentials;
             webClient.Headers.Add("user-agent", "WFS Booster");
             webClient.Encoding = Encoding.UTF8;
-            if (item.FeatureType.Service.RequiresAuthentication && item.FeatureType.Service.Password != null && item.FeatureType.Service.UserName != null)
+            if (item.FeatureType.Service.RequiresAuthentication && !item.FeatureType.Service.Row.IsPasswordNull() && !item.FeatureType.Service.Row.IsUserNameNull())
             {
                 NetworkCredential cred = new NetworkCredential();
                 cred.UserName = item.FeatureType.Service.UserName;
@@ -171,17 +172,43 @@ namespace Map.AddIn.WFS.Models
 
         private void WebClient_DownloadDataCompleted(object sender, DownloadDataCompletedEventArgs e)
         {
-            if (e.Error == null)
+            if (resend)
+            {
+                resend = false;
+                DownloadAsync();
+            }
+            else if (e.Error == null)
             {
                 ParseResult(e.Result);
+            }
+            else
+            {
+                Error = e.Error;
+                if (Completed != null)
+                {
+                    Completed(this);
+                }
             }
         }
 
         private void WebClient_UploadDataCompleted(object sender, UploadDataCompletedEventArgs e)
         {
-            if (e.Error == null)
+            if (resend)
+            {
+                resend = false;
+                DownloadAsync();
+            }
+            else if (e.Error == null)
             {
                 ParseResult(e.Result);
+            }
+            else
+            {
+                Error = e.Error;
+                if (Completed != null)
+                {
+                    Completed(this);
+                }
             }
         }
 
@@ -462,7 +489,7 @@ namespace Map.AddIn.WFS.Models
             XmlDocument xmldoc = new XmlDocument();
             XmlDeclaration xmldecl = xmldoc.CreateXmlDeclaration("1.0", "utf-8", null);
             xmldoc.InsertBefore(xmldecl, xmldoc.DocumentElement);
-            XmlElement describeFeatureType = xmldoc.CreateElement("DescribeFeatureType");
+            XmlElement describeFeatureType = xmldoc.CreateElement("DescribeFeatureType", "http://www.opengis.net/wfs");
             xmldoc.AppendChild(describeFeatureType);
             describeFeatureType.SetAttribute("version",version);
             describeFeatureType.SetAttribute("service", "WFS");
@@ -476,13 +503,13 @@ namespace Map.AddIn.WFS.Models
             switch(version)
             {
                 case "1.0.0":
-                    describeFeatureType.SetAttribute("xsi:schemaLocation", "http://www.opengis.net/wfs ../wfs/1.0.0/WFS-basic.xsd");
+                    describeFeatureType.SetAttribute("schemaLocation", "http://www.w3.org/2001/XMLSchema-instance", "http://www.opengis.net/wfs ../wfs/1.0.0/WFS-basic.xsd");
                     break;
                 case "1.1.0":
-                    describeFeatureType.SetAttribute("xsi:schemaLocation", "http://www.opengis.net/wfs ../wfs/1.1.0/wfs.xsd");
+                    describeFeatureType.SetAttribute("schemaLocation", "http://www.w3.org/2001/XMLSchema-instance", "http://www.opengis.net/wfs ../wfs/1.1.0/wfs.xsd");
                     break;
            }
-            XmlElement typeName = xmldoc.CreateElement("TypeName");
+            XmlElement typeName = xmldoc.CreateElement("TypeName", "http://www.opengis.net/wfs");
             describeFeatureType.AppendChild(typeName);
             XmlText text = xmldoc.CreateTextNode(FeatureTypeRow.Name);
             typeName.AppendChild(text);
@@ -491,12 +518,18 @@ namespace Map.AddIn.WFS.Models
 
         /// <summary>
         /// Any running request is cancelled first because one WebClient allows only one operation
-        /// at a time. Results arrive through the completed handlers, which skip parsing on error,
-        /// so Completed is not raised then.
+        /// at a time; while the cancelled request has not finished, its completed handler sends
+        /// this one. Results arrive through the completed handlers, which skip parsing on error
+        /// and raise Completed with Error set.
         /// </summary>
         public void DownloadAsync()
         {
             webClient.CancelAsync();
+            if (webClient.IsBusy)
+            {
+                resend = true;
+                return;
+            }
             string uriRequest = "";
             // Modes other than POST or GET send nothing. A null mode, when no DescribeFeatureType
             // operation was configured, throws here.

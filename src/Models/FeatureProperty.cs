@@ -47,7 +47,8 @@ namespace Map.AddIn.WFS.Models
                 { Id = att.Value; }
             }
             // Comment nodes are skipped, text or CDATA becomes Content, and if there are several
-            // such nodes the last one wins.
+            // such nodes the last one wins. Of the other nodes only elements are read, so preserved
+            // white space is skipped as well.
             foreach (XmlNode child in node.ChildNodes)
             {
                 if (child.NodeType != XmlNodeType.Comment)
@@ -62,7 +63,7 @@ namespace Map.AddIn.WFS.Models
                         // under a member wrapper they are handled as nested properties.
                         Geometry = CreateGml(child);
                     }
-                    else
+                    else if (child.NodeType == XmlNodeType.Element)
                     {
                         FeatureProperty node1 = new FeatureProperty(child, parent);
                         featureProperties.Add(node1);

@@ -86,7 +86,7 @@ namespace Map.AddIn.WFS.Models
                 {
                     // Fewer than two values in the text makes the index below throw, and the whole
                     // line fails to parse.
-                    string[] coord = child.Value.Split(new char[] { ' ' }, System.StringSplitOptions.RemoveEmptyEntries);
+                    string[] coord = child.Value.Split(new char[] { ' ', '\t', '\r', '\n' }, System.StringSplitOptions.RemoveEmptyEntries);
                     double x = System.Convert.ToDouble(coord[0], nfi);
                     double y = System.Convert.ToDouble(coord[1], nfi);
                     IPoint point = new Point(x, y);
@@ -116,7 +116,7 @@ namespace Map.AddIn.WFS.Models
                 // is split here too.
                 if (node.LocalName == "posList")
                 {
-                    string[] coord = child.Value.Split(new char[] { ' ', ',' }, System.StringSplitOptions.RemoveEmptyEntries); ;
+                    string[] coord = child.Value.Split(new char[] { ' ', ',', '\t', '\r', '\n' }, System.StringSplitOptions.RemoveEmptyEntries); ;
                     // Any trailing values that do not fill a whole tuple are skipped. For example,
                     // 7 values with dimension 3 give two points and drop the last value.
                     for (int i = 0; i + dimension <= coord.Length; i+=dimension)
@@ -135,7 +135,7 @@ namespace Map.AddIn.WFS.Models
                 else if (node.LocalName == "coordinates")
                 {
                     // For example, "1,2 3,4,5" gives the points (1,2,0) and (3,4,5).
-                    string[] pairs = child.Value.Split(new char[] { ' ' }, System.StringSplitOptions.RemoveEmptyEntries);
+                    string[] pairs = child.Value.Split(new char[] { ' ', '\t', '\r', '\n' }, System.StringSplitOptions.RemoveEmptyEntries);
                     foreach (string pair in pairs)
                     {
                         string[] coord = pair.Split(new char[] { ',' }, System.StringSplitOptions.RemoveEmptyEntries);

@@ -56,9 +56,9 @@ namespace Map.AddIn.WFS.Models
                 {
                     if (child.NodeType == XmlNodeType.Text)
                     {
-                        // Splitting without RemoveEmptyEntries means a leading space or a doubled
-                        // separator produces an empty field, and the conversion then throws.
-                        string[] coord = child.Value.Split(new char[] { ',', ' ' });
+                        // Empty fields from indentation, line breaks or doubled separators are
+                        // dropped, as in pretty-printed GML.
+                        string[] coord = child.Value.Split(new char[] { ',', ' ', '\t', '\r', '\n' }, System.StringSplitOptions.RemoveEmptyEntries);
                         x = System.Convert.ToDouble(coord[0], nfi);
                         y = System.Convert.ToDouble(coord[1], nfi);
                         IPoint p = new Point(x, y);

@@ -88,7 +88,7 @@ namespace Map.AddIn.WFS.Models
             {
                 if (child.NodeType == XmlNodeType.Text)
                 {
-                    string[] coord = child.Value.Split(new char[] { ' ' }, System.StringSplitOptions.RemoveEmptyEntries);
+                    string[] coord = child.Value.Split(new char[] { ' ', '\t', '\r', '\n' }, System.StringSplitOptions.RemoveEmptyEntries);
                     double x = System.Convert.ToDouble(coord[0], nfi);
                     double y = System.Convert.ToDouble(coord[1], nfi);
                     IPoint point = new Point(x, y);
@@ -113,7 +113,7 @@ namespace Map.AddIn.WFS.Models
                 {
                     if (node.LocalName == "posList")
                     {
-                        string[] coord = child.Value.Split(new char[] { ' ', ',' }, System.StringSplitOptions.RemoveEmptyEntries); ;
+                        string[] coord = child.Value.Split(new char[] { ' ', ',', '\t', '\r', '\n' }, System.StringSplitOptions.RemoveEmptyEntries); ;
                         // Incomplete trailing tuples are ignored. Only dimension 3 fills Z.
                         for (int i = 0; i + dimension <= coord.Length; i += dimension)
                         {
@@ -128,7 +128,7 @@ namespace Map.AddIn.WFS.Models
                     }
                     else if (node.LocalName == "coordinates")
                     {
-                        string[] pairs = child.Value.Split(new char[] { ' ' }, System.StringSplitOptions.RemoveEmptyEntries);
+                        string[] pairs = child.Value.Split(new char[] { ' ', '\t', '\r', '\n' }, System.StringSplitOptions.RemoveEmptyEntries);
                         foreach (string pair in pairs)
                         {
                             // A tuple with more than three parts still yields a point, but the

@@ -27,7 +27,7 @@ namespace Map.AddIn.WFS.Models
         {
             int pathEndPos = relativeUri.LastIndexOf('/');
             string fileName = "", remoteFileName = "", newFolder = "";
-            if ((pathEndPos == -1) || (relativeUri.StartsWith(".")))
+            if ((pathEndPos == -1) || (!relativeUri.Contains("://")))
             {
                 string relFileName = relativeUri;
                 string folder = "", baseFolder = "";
@@ -37,16 +37,16 @@ namespace Map.AddIn.WFS.Models
                 }
                 if (baseUri.IsAbsoluteUri)
                 {
-                    baseFolder = Path.GetDirectoryName(baseUri.AbsolutePath);
+                    baseFolder = Path.GetDirectoryName(baseUri.LocalPath);
                 }
-                if (relativeUri.StartsWith("."))
+                if (pathEndPos != -1)
                 {
                     folder = relativeUri.Substring(0, pathEndPos);
                 }
                 baseFolder = (Path.GetFullPath(baseFolder + "\\" + folder)).TrimEnd(new char[] { '\\' });
                 fileName = CheckCacheFile(Path.GetFullPath(baseFolder + "\\" + relFileName));
 
-                string baseRemoteFile = schemas[Path.GetFullPath(baseUri.AbsolutePath)];
+                string baseRemoteFile = schemas[Path.GetFullPath(baseUri.LocalPath)];
                 remoteFileName = baseRemoteFile.Substring(0, baseRemoteFile.LastIndexOf('/')) + "/" + relativeUri;
                 newFolder = baseFolder;
             }
@@ -88,6 +88,7 @@ namespace Map.AddIn.WFS.Models
                         }
                     }
                 }
+                client.Dispose();
             }
             if (!schemas.ContainsKey(fileName))
             {

@@ -1599,7 +1599,7 @@ namespace Map.AddIn.WFS.ViewModels
             XmlDocument doc = new XmlDocument();
             XmlDeclaration xmldecl = doc.CreateXmlDeclaration("1.0", "utf-8", null);
             doc.InsertBefore(xmldecl, doc.DocumentElement);
-            XmlElement root = doc.CreateElement("GetCapabilities");
+            XmlElement root = doc.CreateElement("GetCapabilities", "http://www.opengis.net/wfs");
             doc.AppendChild(root);
             root.SetAttribute("version", Version);
             root.SetAttribute("service", "WFS");
@@ -1609,12 +1609,12 @@ namespace Map.AddIn.WFS.ViewModels
             {
                 case "1.1.0":
                     {
-                        root.SetAttribute("xsi:schemaLocation", "http://www.opengis.net/wfs ../wfs/1.1.0/wfs.xsd");
+                        root.SetAttribute("schemaLocation", "http://www.w3.org/2001/XMLSchema-instance", "http://www.opengis.net/wfs ../wfs/1.1.0/wfs.xsd");
                         break;
                     }
                 case "1.0.0":
                     {
-                        root.SetAttribute("xsi:schemaLocation", "http://www.opengis.net/wfs ../wfs/1.0.0/WFS-basic.xsd");
+                        root.SetAttribute("schemaLocation", "http://www.w3.org/2001/XMLSchema-instance", "http://www.opengis.net/wfs ../wfs/1.0.0/WFS-basic.xsd");
                         break;
                     }
             }
