@@ -86,10 +86,10 @@ namespace Map.AddIn.WFS
 
         public void AddElement(Element el)
         {
-            // In single mode the agenda is emptied first, so it holds at most one element after
-            // the insert.
+            // In single mode the agenda's highlight is cleared and the agenda emptied first, so it
+            // holds at most one element after the insert.
             if (highlightCriteria_ == HighlightCriteria.SingleHighlight)
-                elementAgenda_.Empty(true);
+                Empty();
 
             elementAgenda_.Insert(el, true);
 
