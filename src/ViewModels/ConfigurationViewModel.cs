@@ -315,9 +315,11 @@ namespace Map.AddIn.WFS.ViewModels
                 {
                     Map.AddIn.WFS.Properties.Settings.Default.UseModel = value;
                     OnPropertyChanged("UseModel");
-                    // Switching the model here does not move the event subscriptions, so the scale
-                    // and coordinate-system handlers stay attached to the previous WFSmodel until
-                    // a file change, model change or Rens rebinds them.
+                    // The scale and coordinate-system handlers move from the previous WFSmodel to
+                    // the new one.
+                    AddIn.WFSmodel.CoordinateSystemChanged -= new EventHandler<CoordinateSystemChangedEventArgs>(WFSmodel_CoordinateSystemChanged);
+                    AddIn.WFSmodel.ScaleChanged -= new EventHandler<ModelEventArgs>(WFSmodel_ScaleChanged);
+                    AddIn.WFSmodel.UseAnnotationScaleChanged -= new EventHandler<ModelEventArgs>(WFSmodel_UseAnnotationScaleChanged);
                     if (value)
                     {
                         IModel m = null;
@@ -343,6 +345,9 @@ namespace Map.AddIn.WFS.ViewModels
                         AddIn.WFSmodel = AddIn.Host.ActiveModel;
 
                     }
+                    AddIn.WFSmodel.CoordinateSystemChanged += new EventHandler<CoordinateSystemChangedEventArgs>(WFSmodel_CoordinateSystemChanged);
+                    AddIn.WFSmodel.ScaleChanged += new EventHandler<ModelEventArgs>(WFSmodel_ScaleChanged);
+                    AddIn.WFSmodel.UseAnnotationScaleChanged += new EventHandler<ModelEventArgs>(WFSmodel_UseAnnotationScaleChanged);
                     OnPropertyChanged("Scale");
                 }
             }
@@ -638,8 +643,7 @@ namespace Map.AddIn.WFS.ViewModels
         private void Import100()
         {
             // Cancel aborts, Yes saves first, and No discards the changes. If there is no existing
-            // file, Yes opens the Save As dialog, and the import still goes ahead even if that
-            // dialog is cancelled.
+            // file, Yes opens the Save As dialog, and cancelling that dialog cancels the import.
             if (source.HasChanges())
             {
                 switch (MessageBox.Show("Do you want to save your changes?", "You made changes", MessageBoxButton.YesNoCancel))
@@ -654,6 +658,11 @@ namespace Map.AddIn.WFS.ViewModels
                         else
                         {
                             SaveAs();
+                            if (source.HasChanges())
+                            {
+                                // The Save As dialog was cancelled, so the changes stay.
+                                break;
+                            }
                         }
                         Import100ConfigFile();
                         
@@ -723,6 +732,11 @@ namespace Map.AddIn.WFS.ViewModels
                         else
                         {
                             SaveAs();
+                            if (source.HasChanges())
+                            {
+                                // The Save As dialog was cancelled, so the changes stay.
+                                break;
+                            }
                         }
                         NewConfiguration();
                         break;
@@ -775,6 +789,11 @@ namespace Map.AddIn.WFS.ViewModels
                         else
                         {
                             SaveAs();
+                            if (source.HasChanges())
+                            {
+                                // The Save As dialog was cancelled, so the changes stay.
+                                break;
+                            }
                         }
                         OpenConfigFile();
                         break;
@@ -1009,8 +1028,8 @@ namespace Map.AddIn.WFS.ViewModels
         #endregion
 
         /// <summary>
-        /// Features are disposed before the lists are cleared. The host handlers are removed only
-        /// when a WFS model is set, and the handlers on the model itself are not detached here.
+        /// Features are disposed before the lists are cleared. The host handlers and the handlers on
+        /// the WFS model are removed only when a WFS model is set.
         /// </summary>
         public void Dispose()
         {
@@ -1029,6 +1048,9 @@ namespace Map.AddIn.WFS.ViewModels
                 AddIn.Host.AutoRefreshed -= new EventHandler<RefreshedEventArgs>(Host_AutoRefreshed);
                 AddIn.Host.ModelChanged -= new EventHandler<ModelEventArgs>(Host_ModelChanged);
                 AddIn.Host.FileChanged -= new EventHandler<ModelEventArgs>(Host_FileChanged);
+                AddIn.WFSmodel.CoordinateSystemChanged -= new EventHandler<CoordinateSystemChangedEventArgs>(WFSmodel_CoordinateSystemChanged);
+                AddIn.WFSmodel.ScaleChanged -= new EventHandler<ModelEventArgs>(WFSmodel_ScaleChanged);
+                AddIn.WFSmodel.UseAnnotationScaleChanged -= new EventHandler<ModelEventArgs>(WFSmodel_UseAnnotationScaleChanged);
             }
             
         }

@@ -21,9 +21,6 @@ namespace Map.AddIn.WFS.ViewModels
         {
             wfsParser = new Models.WfsParser(parent);
             this.uri = uri;
-            // Enabled is set before webClient exists, so passing true would call Start on a null
-            // client.
-            this.Enabled = enabled;
             this.Attribute = attribute;
             this.Content = content;
             this.webClient = new MyWebClient();
@@ -36,6 +33,8 @@ namespace Map.AddIn.WFS.ViewModels
             this.webClient.Credentials = credidential;
             this.webClient.DownloadDataCompleted += new DownloadDataCompletedEventHandler(WebClient_DownloadDataCompleted);
             this.webClient.DownloadProgressChanged += new DownloadProgressChangedEventHandler(webClient_DownloadProgressChanged);
+            // Enabled is set once webClient exists, because passing true starts the request.
+            this.Enabled = enabled;
         }
 
         private void WebClient_DownloadDataCompleted(object sender, DownloadDataCompletedEventArgs e)
@@ -64,9 +63,20 @@ namespace Map.AddIn.WFS.ViewModels
                 }
                 else
                 {
-                    // Download errors and cancellation skip Done and leave the colour as is.
-                    ProgressText = "ERROR";
-                    AddIn.Host.WriteMessage(e.Error.Message, e.Error.StackTrace, MessagePriority.Low);
+                    // A request cancelled while the filter was enabled again is sent again. Other
+                    // cancellations keep the cleared progress text, and download errors are shown
+                    // and logged; both leave the colour as is and raise Done(false).
+                    if (e.Cancelled && enabled)
+                    {
+                        Start();
+                        return;
+                    }
+                    if (!e.Cancelled)
+                    {
+                        ProgressText = "ERROR";
+                        AddIn.Host.WriteMessage(e.Error.Message, e.Error.StackTrace, MessagePriority.Low);
+                    }
+                    Done(false);
                 }
             }
         }
@@ -152,7 +162,12 @@ namespace Map.AddIn.WFS.ViewModels
             IsIndeterminate = true;
             ProgressText = "Sending Request";
             ProgressColor = Brushes.Yellow;
-            webClient.DownloadDataAsync(uri);
+            // A cancelled request that has not ended yet keeps the client busy; its completed
+            // handler sends this one.
+            if (!webClient.IsBusy)
+            {
+                webClient.DownloadDataAsync(uri);
+            }
         }
         private void webClient_DownloadProgressChanged(object sender, DownloadProgressChangedEventArgs e)
         {

@@ -1111,6 +1111,11 @@ namespace Map.AddIn.WFS.ViewModels
                 Transformation.MapToFeature(ref high);
             }
             IBox box = new Box(low, high);
+            // EPSG:4326 swaps the axes as the extent request does.
+            if (CoordinateSystem.EPSG == "EPSG:4326")
+            {
+                box = new Box(new Point(low.Y, low.X), new Point(high.Y, high.X));
+            }
             requestString += "&BBOX=" + box.Low.X.ToString(nfi) + "," + box.Low.Y.ToString(nfi) + "," + box.High.X.ToString(nfi) + "," + box.High.Y.ToString(nfi);
             if (version == "2.0.0")
             {
@@ -1428,9 +1433,10 @@ namespace Map.AddIn.WFS.ViewModels
 
         public void Dispose()
         {
-            // Only the host subscription is released here. The dispatcher and web client handlers
+            // The host and dispatcher subscriptions are released here. The web client handlers
             // are left as they are.
             AddIn.Host.Refreshed -= new EventHandler<RefreshedEventArgs>(Host_Refreshed);
+            currentDispatcher.UnhandledException -= new DispatcherUnhandledExceptionEventHandler(currentDispatcher_UnhandledException);
         }
 
         /// <summary>

@@ -120,11 +120,10 @@ namespace Map.AddIn.WFS.ViewModels
                     icv.Refresh();
                     break;
                 case "Checked":
-                    // Only the first feature change after a layer-driven update is skipped, and
-                    // the flag is cleared there.
+                    // Feature changes made by the layer itself are skipped; the layer folds them
+                    // in once all are made.
                     if (FeatureCheckedFromLayer)
                     {
-                        FeatureCheckedFromLayer = false;
                         return;
                     }
                     bool ch = false;
@@ -235,6 +234,8 @@ namespace Map.AddIn.WFS.ViewModels
                                 item.Checked = c;
                             }
                         }
+                        FeatureCheckedFromLayer = false;
+                        item_PropertyChanged(this, new PropertyChangedEventArgs("Checked"));
                     }
                 }
             }

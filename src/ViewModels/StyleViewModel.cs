@@ -128,9 +128,9 @@ namespace Map.AddIn.WFS.ViewModels
             this.HostFeature = host.CreateFeature(level, "", this.FillColor, this.Color, this.Transparency, this.Priority, this.LineStyle, this.LineWeight, fillMode, this.CellName, this.CellScale,
                 this.Text, this.Font, this.TextStyle, this.TextHeight, this.TextWidth, this.Rotation, this.Justification.ToString(), this.OffsetX, this.OffsetY, this.Spacing, false, false, false, patternMode, this.Spacing2, this.Angle, this.Angle2);
 
-            // This uses currentGeometry without a null check, so saving as TagSet needs a resolved
-            // geometry; without one it throws here.
-            if (this.LayerFeatureType.SaveAttributes == "TagSet" )
+            // Saving as TagSet adds the tag set of the resolved geometry's feature; with no resolved
+            // geometry there is none to add.
+            if (this.LayerFeatureType.SaveAttributes == "TagSet" && this.currentGeometry != null)
             {
                 DataItem TagSet = this.currentGeometry.Feature.TagSet;
                 this.HostFeature.AddData(TagSet);
@@ -327,6 +327,7 @@ namespace Map.AddIn.WFS.ViewModels
                 FillColor = colorDialog.Color.R.ToString() + ";" + colorDialog.Color.G.ToString() + ";" + colorDialog.Color.B.ToString();
                 OnPropertyChanged("Fill");
             }
+            colorDialog.Dispose();
         }
 
         private void DoLineColor()
@@ -338,6 +339,7 @@ namespace Map.AddIn.WFS.ViewModels
                 Color = colorDialog.Color.R.ToString() + ";" + colorDialog.Color.G.ToString() + ";" + colorDialog.Color.B.ToString();
                 OnPropertyChanged("Stroke");
             }
+            colorDialog.Dispose();
         }
 
         public ICommand RemoveStyleCommand

@@ -542,6 +542,7 @@ namespace Map.AddIn.WFS.ViewModels
                 // The FillColor setter already raises Fill, so this second notice is a repeat.
                 OnPropertyChanged("Fill");
             }
+            dialog.Dispose();
         }
 
         private void DoLineColor()
@@ -553,6 +554,7 @@ namespace Map.AddIn.WFS.ViewModels
                 Color = dialog.Color.R.ToString() + ";" + dialog.Color.G.ToString() + ";" + dialog.Color.B.ToString();
                 OnPropertyChanged("Stroke");
             }
+            dialog.Dispose();
         }
         //RemoveThemeCommand
         public ICommand RemoveThemeCommand

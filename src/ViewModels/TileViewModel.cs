@@ -30,9 +30,6 @@ namespace Map.AddIn.WFS.ViewModels
 
             wfsParser = new Models.WfsParser(parent);
             this.uri = uri;
-            // Setting Enabled here runs before webClient is created, so enabled true would start
-            // on a null client.
-            this.Enabled = enabled;
             this.Name = name;
             this.webClient = new MyWebClient();
             this.webClient.Proxy = WebRequest.DefaultWebProxy;
@@ -44,6 +41,8 @@ namespace Map.AddIn.WFS.ViewModels
             this.webClient.Encoding = System.Text.Encoding.UTF8;
             this.webClient.DownloadDataCompleted += new DownloadDataCompletedEventHandler(WebClient_DownloadDataCompleted);
             this.webClient.DownloadProgressChanged += new DownloadProgressChangedEventHandler(webClient_DownloadProgressChanged);
+            // Enabled is set once webClient exists, because passing true starts the download.
+            this.Enabled = enabled;
         }
 
         private void WebClient_DownloadDataCompleted(object sender, DownloadDataCompletedEventArgs e)
@@ -72,10 +71,20 @@ namespace Map.AddIn.WFS.ViewModels
                 }
                 else
                 {
-                    // Download errors, including cancellation, leave the colour unchanged and do
-                    // not raise Done.
-                    ProgressText = "ERROR";
-                    AddIn.Host.WriteMessage(e.Error.Message, e.Error.StackTrace, MessagePriority.Low);
+                    // A download cancelled while the tile was enabled again is sent again. Other
+                    // cancellations keep the cleared progress text, and download errors are shown
+                    // and logged; both leave the colour unchanged and raise Done(false).
+                    if (e.Cancelled && enabled)
+                    {
+                        Start();
+                        return;
+                    }
+                    if (!e.Cancelled)
+                    {
+                        ProgressText = "ERROR";
+                        AddIn.Host.WriteMessage(e.Error.Message, e.Error.StackTrace, MessagePriority.Low);
+                    }
+                    Done(false);
                 }
             }
         }
@@ -158,7 +167,12 @@ namespace Map.AddIn.WFS.ViewModels
             IsIndeterminate = true;
             ProgressText = "Sending Request";
             ProgressColor = Brushes.Yellow;
-            webClient.DownloadDataAsync(uri);
+            // A cancelled request that has not ended yet keeps the client busy; its completed
+            // handler sends this one.
+            if (!webClient.IsBusy)
+            {
+                webClient.DownloadDataAsync(uri);
+            }
         }
         private void webClient_DownloadProgressChanged(object sender, DownloadProgressChangedEventArgs e)
         {
