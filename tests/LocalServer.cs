@@ -35,9 +35,19 @@ namespace Map.AddIn.WFS.Tests
 
         private void Answer(IAsyncResult result)
         {
+            HttpListenerContext context;
             try
             {
-                HttpListenerContext context = listener.EndGetContext(result);
+                context = listener.EndGetContext(result);
+                listener.BeginGetContext(Answer, null);
+            }
+            catch (Exception)
+            {
+                // The server was stopped.
+                return;
+            }
+            try
+            {
                 using (StreamReader reader = new StreamReader(context.Request.InputStream, Encoding.UTF8))
                 {
                     RequestBody = reader.ReadToEnd();
@@ -47,11 +57,10 @@ namespace Map.AddIn.WFS.Tests
                 context.Response.ContentType = "text/xml";
                 context.Response.OutputStream.Write(answer, 0, answer.Length);
                 context.Response.Close();
-                listener.BeginGetContext(Answer, null);
             }
             catch (Exception)
             {
-                // The server was stopped, or the client left; the test's own checks report it.
+                // The client left; the test's own checks report it.
             }
         }
 

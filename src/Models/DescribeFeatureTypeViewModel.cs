@@ -174,7 +174,6 @@ namespace Map.AddIn.WFS.Models
         {
             if (resend)
             {
-                resend = false;
                 DownloadAsync();
             }
             else if (e.Error == null)
@@ -195,7 +194,6 @@ namespace Map.AddIn.WFS.Models
         {
             if (resend)
             {
-                resend = false;
                 DownloadAsync();
             }
             else if (e.Error == null)
@@ -524,10 +522,10 @@ namespace Map.AddIn.WFS.Models
         /// </summary>
         public void DownloadAsync()
         {
+            resend = webClient.IsBusy;
             webClient.CancelAsync();
-            if (webClient.IsBusy)
+            if (resend)
             {
-                resend = true;
                 return;
             }
             string uriRequest = "";

@@ -1444,6 +1444,9 @@ namespace Map.AddIn.WFS.ViewModels
         /// </summary>
         public void Remove()
         {
+            // Unchecking deletes what was drawn, and Dispose stops the refreshes.
+            Checked = false;
+            Dispose();
             if (Removed != null)
             {
                 Removed(this);

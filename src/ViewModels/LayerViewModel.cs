@@ -290,8 +290,13 @@ namespace Map.AddIn.WFS.ViewModels
 
         private void Remove()
         {
-            // The row is removed from the source table first, then the view model from the
-            // parent's list.
+            // Its features are unchecked and released first. The row is removed from the source
+            // table next, then the view model from the parent's list.
+            foreach (var item in LayerFeatures)
+            {
+                item.Checked = false;
+                item.Dispose();
+            }
             Parent.Source.Layer.RemoveLayerRow(this.row);
             Parent.Layers.Remove(this);
         }

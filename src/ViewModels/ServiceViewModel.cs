@@ -408,6 +408,12 @@ namespace Map.AddIn.WFS.ViewModels
         public event CompletedEventHandler Completed;
         protected virtual void OnCompletedEvent(CompletedEventArgs e)
         {
+            // A failed update shows its error in the update log. A new service whose request
+            // failed takes its scratch row out of the configuration again.
+            if (e.Error != null && update)
+                UpdateLog = e.Error.Message;
+            else if (e.Error != null && temp.RowState != System.Data.DataRowState.Detached)
+                Parent.Source.Service.RemoveServiceRow(temp);
             if (Completed != null)
                 Completed(this, e);
         }
@@ -1112,6 +1118,8 @@ namespace Map.AddIn.WFS.ViewModels
                             if (lftvm.Row.FeatureTypeId == featureType.Id)
                             {
                                 logger.AppendLine("LayerFeatureType: " + featureType.Name + " removed from layer: " + layer.Name);
+                                lftvm.Checked = false;
+                                lftvm.Dispose();
                                 Parent.Source.LayerFeatureType.RemoveLayerFeatureTypeRow(lftvm.Row);
                                 layer.LayerFeatures.Remove(lftvm);
                             }
@@ -1197,11 +1205,17 @@ namespace Map.AddIn.WFS.ViewModels
                             #region attributes
 
                             // Attributes are downloaded for the parsed feature type only when the
-                            // stored one already has attributes.
+                            // stored one already has attributes. An answer that fails to parse
+                            // leaves the stored attributes as they are.
                             if (featureType.Row.GetAttributeRows().Length != 0)
                             {
                                 Models.DescribeFeatureTypeViewModel dftvm = new Models.DescribeFeatureTypeViewModel(tempFeatureTypeRow);
                                 dftvm.Download();
+                                if (dftvm.Error != null)
+                                {
+                                    Host.WriteMessage(dftvm.Error.Message, dftvm.Error.StackTrace, MessagePriority.High);
+                                    break;
+                                }
                             }
 
                             AttributeRow[] attributeRows = featureType.Row.GetAttributeRows();
@@ -1335,8 +1349,8 @@ namespace Map.AddIn.WFS.ViewModels
                 }
 
                 // Layer entries of this service still point at the old view models. Each one is
-                // removed and added again, bound to the new view model with the same
-                // FeatureTypeId. The loop runs backwards because RemoveFeature shrinks the list.
+                // unchecked, released, removed and added again, bound to the new view model with the
+                // same FeatureTypeId. The loop runs backwards because RemoveFeature shrinks the list.
                 foreach (LayerViewModel layer in Parent.Layers)
                 {
                     for (int j = layer.LayerFeatures.Count - 1; j >= 0; j--)
@@ -1345,6 +1359,8 @@ namespace Map.AddIn.WFS.ViewModels
                         if (lftvm.FeatureType.Service.Row.Id == Row.Id)
                         {
                             LayerFeatureTypeRow lftr = lftvm.Row;
+                            lftvm.Checked = false;
+                            lftvm.Dispose();
                             layer.RemoveFeature(lftvm);
                             foreach (FeatureTypeViewModel ftvm in FeatureTypes)
                             {
