@@ -1118,10 +1118,7 @@ namespace Map.AddIn.WFS.ViewModels
                             if (lftvm.Row.FeatureTypeId == featureType.Id)
                             {
                                 logger.AppendLine("LayerFeatureType: " + featureType.Name + " removed from layer: " + layer.Name);
-                                lftvm.Checked = false;
-                                lftvm.Dispose();
-                                Parent.Source.LayerFeatureType.RemoveLayerFeatureTypeRow(lftvm.Row);
-                                layer.LayerFeatures.Remove(lftvm);
+                                lftvm.Remove();
                             }
                         }
 
